@@ -20,13 +20,14 @@ namespace MideDex.UniConfig
         [DllImport("kernel32.dll")]
         public static extern int FreeConsole();
 
+        static readonly string appDataPath = Application.UserAppDataPath;
+
         public static FireSystem FireSystem { get; private set; } = null;
 
         public static Settings Settings { get; } = new Settings(true);
         public static History History { get; } = new History(true);
         public static HttpWebServer WebServer { get; } = new HttpWebServer();
 
-        static readonly string appDataPath = Application.UserAppDataPath;
         static readonly Random Randomizer = new Random();
 
         /// <summary>

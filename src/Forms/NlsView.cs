@@ -8,7 +8,7 @@ using System.Collections;
 using System.Drawing;
 
 using System.IO;
-using Nls;
+using static MideDex.UniConfig.Nls;
 using Newtonsoft.Json;
 
 namespace MideDex.UniConfig.Forms
@@ -262,7 +262,7 @@ namespace MideDex.UniConfig.Forms
                     JsonSerializer ser = new JsonSerializer();
                     // The current selections of every source are merged into a single object,
                     // which is written as JSON.
-                    ser.Serialize(writer, Nls.Nls.Generate(Sources));
+                    ser.Serialize(writer, Nls.Generate(Sources));
 
                     writer.Close();
                 }
