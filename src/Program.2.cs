@@ -253,8 +253,8 @@ namespace MideDex.UniConfig
             if (stream == null || !stream.CanRead)
                 return logs;
             // The message field reads at most 255 characters with %c, which writes no terminator,
-            // so the buffer is sized 255 + 1 and is only correct for the first line if its last
-            // slot stays zero.
+            // so the buffer is sized 255 + 1 and cleared before each line to keep a terminator
+            // after the message.
             const string fmt = "%d %d %d:%d:%d %d-%d-%d %255c";
             // The buffer is pinned so the native swscanf can write into it through a raw address;
             // it is reused for every line and freed once after the loop.
@@ -270,6 +270,7 @@ namespace MideDex.UniConfig
                     // swscanf returns the number of fields it filled; only a line giving all nine
                     // (eight integers plus the message) becomes a log entry, so headers, blank
                     // lines and partial lines are dropped without error.
+                    Array.Clear((char[])gcMsg.Target, 0, 255 + 1);
                     if (msvcrt.swscanf1(l, fmt,
                         ref cd, ref pg, ref h, ref min, ref s, ref d, ref mo, ref y,
                         gcMsg.AddrOfPinnedObject()) == 9)
@@ -290,9 +291,11 @@ namespace MideDex.UniConfig
 
 
 
+        protected virtual string BlankXml => Properties.Resources.blank7000M_xml;
+
         public override string BlankTemplate(bool fillCurrentDate=true)
         {
-            string sBlank = Properties.Resources.blank7000M_xml;
+            string sBlank = BlankXml;
             if (fillCurrentDate && sBlank != null)
             {
                 XmlDocument xml = new XmlDocument();
