@@ -117,9 +117,11 @@ namespace MideDex.UniConfig
             Url = url;
 
             Console.WriteLine("Starting listening thread...");
+            // A background thread, so that the program ends when Main returns without Stop.
             var thread = new Thread(RunProc)
             {
                 Name = "ws_mrpoc",
+                IsBackground = true,
             };
             thread.Start();
 
@@ -141,7 +143,11 @@ namespace MideDex.UniConfig
         {
             if (!string.IsNullOrEmpty(Url) && Uri.IsWellFormedUriString(Url, UriKind.Absolute))
             {
-                System.Diagnostics.Process.Start(Url);
+                // Mono's shell execute does not hand a URL on to xdg-open, so it is called directly.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    System.Diagnostics.Process.Start("xdg-open", Url);
+                else
+                    System.Diagnostics.Process.Start(Url);
             }
         }
 
