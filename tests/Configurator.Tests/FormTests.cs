@@ -1,0 +1,83 @@
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using MideDex.UniConfig.Forms;
+using Xunit;
+
+namespace MideDex.UniConfig.Tests
+{
+    /// <summary>
+    /// The program's windows, shown under the X server the tests run in.
+    /// </summary>
+    public class FormTests
+    {
+        public FormTests()
+        {
+            TestServer.Use(FireSystemTypes.S7000M);
+        }
+
+        static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+        [Fact]
+        public void SwitchboardGivesTheChosenSystemOrNone()
+        {
+            using (var form = new SwitchboardForm())
+            {
+                form.Show();
+                Find<Button>(form, "system70001MCButton").PerformClick();
+                Assert.Equal(FireSystemTypes.S70001MC, form.CurrentSystem);
+            }
+            using (var form = new SwitchboardForm())
+            {
+                form.Show();
+                form.Close();
+                Assert.Null(form.CurrentSystem);
+            }
+        }
+
+        [Fact]
+        public void ServerRestartsOnTheChosenPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            using (var form = new ServerConfigForm())
+            {
+                form.Show();
+                Find<NumericUpDown>(form, "portUpDown").Value = port;
+                Find<Button>(form, "restartButton").PerformClick();
+
+                Assert.Equal($"http://localhost:{port}/UniConfig/", Program.WebServer.Url);
+                Assert.Equal(Program.WebServer.Url, Find<TextBox>(form, "urlTextBox").Text);
+                Assert.Contains(port.ToString(), Find<Label>(form, "attemptedPortsLabel").Text);
+                Assert.Equal(HttpStatusCode.OK, TestServer.Get("nls_ui.json").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void AppliedNlsLanguagesAreServed()
+        {
+            var referer = "client.html?id=" + TestServer.New();
+            var nls = Program.FireSystem.SchemaContext.Nls;
+            using (var form = new FireSystemMForm())
+            {
+                form.Show();
+                var bulgarian = Find<NlsView>(form, "nlsView").Controls.OfType<FlowLayoutPanel>()
+                    .SelectMany(p => p.Controls.OfType<RadioButton>()).Single(r => r.Text == "bg");
+                Assert.True(bulgarian.Checked);
+                Assert.NotNull(TestServer.Get("nls.json", referer).Script("NLS")["system-panel"]["bg"]);
+
+                bulgarian.Checked = false;
+                Find<Button>(form, "applyNlsButton").PerformClick();
+
+                var served = TestServer.Get("nls.json", referer).Script("NLS")["system-panel"];
+                Assert.Null(served["bg"]);
+                Assert.Equal("Panel", (string)served["en"]);
+            }
+            nls.SetInternal(FireSystemTypes.S7000M);
+        }
+    }
+}
