@@ -53,6 +53,14 @@ function checkLoaded(list) {
   return miss;
 }
 
+// Labels the page, titles it "<page> - <system>" and reports the scripts that did not load:
+// settings.json, nls_ui.json and the page's own, as [script name, loaded].
+function initPage(titleKey, scripts = []) {
+  applyLabels();
+  document.title = $('title').textContent = t(titleKey) + ' - ' + common.system.displayName;
+  return checkLoaded([['settings.json', typeof settings !== 'undefined'], ['nls_ui.json', typeof NLSUI !== 'undefined']].concat(scripts));
+}
+
 // Fetches download?id=N and saves it; spec is "N" or "N>name".
 async function download(spec, defaultName) {
   const i = spec.indexOf('>');
