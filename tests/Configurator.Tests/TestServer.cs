@@ -46,17 +46,7 @@ namespace MideDex.UniConfig.Tests
 
         public static HttpResponseMessage Send(string page, string command, string body = "", string contentType = "text/plain", params (string name, string value)[] headers)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, Program.WebServer.Url + page)
-            {
-                Content = new StringContent(body, Encoding.UTF8, contentType)
-            };
-            request.Content.Headers.ContentType.CharSet = null;
-            request.Headers.Add("Command-name", command);
-            foreach (var (name, value) in headers)
-            {
-                request.Headers.Add(name, value);
-            }
-            return Client.SendAsync(request).Result;
+            return SendBytes(page, command, Encoding.UTF8.GetBytes(body), contentType, headers);
         }
 
         public static HttpResponseMessage SendBytes(string page, string command, byte[] body, string contentType, params (string name, string value)[] headers)
