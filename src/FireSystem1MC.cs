@@ -115,16 +115,7 @@ namespace MideDex.UniConfig
 
         public bool DownloadLOG(out IEnumerable<FireSystemLog> logs)
         {
-            logs = null;
-            string logFile = Program.TempFile("txt");
-            if (usb1mc.DownloadLOG(logFile, Program.Settings.PreferredLanguage) == 0)
-            {
-                using (var fs = File.OpenRead(logFile))
-                {
-                    logs = OpenLOG(fs);
-                }
-            }
-            File.Delete(logFile);
+            logs = SaveLOG(Program.Settings.PreferredLanguage, out byte[] log) ? OpenLOG(new MemoryStream(log)) : null;
             return logs != null;
         }
 
