@@ -104,7 +104,8 @@ namespace MideDex.UniConfig
                 Console.WriteLine("Starting HTTP Listener using prefixes: {0}", url);
                 Listener.Start();
             }
-            catch(HttpListenerException e)
+            // A busy port gives HttpListenerException on Windows and SocketException under Mono.
+            catch(Exception e) when (e is HttpListenerException || e is System.Net.Sockets.SocketException)
             {
                 Console.WriteLine("HTTP Listener exception: {0}", e.Message);
                 // Reset so that a later Start is not refused as "still running".

@@ -58,6 +58,32 @@ namespace MideDex.UniConfig.Tests
         }
 
         [Fact]
+        public void ServerMovesOnFromABusyPort()
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+            try
+            {
+                using (var form = new ServerConfigForm())
+                {
+                    form.Show();
+                    Find<NumericUpDown>(form, "portUpDown").Value = port;
+                    Find<Button>(form, "restartButton").PerformClick();
+
+                    Assert.NotEqual(port, Program.WebServer.Port);
+                    Assert.Contains(port, Program.WebServer.AttemptedPorts);
+                    Assert.Contains(Program.WebServer.Port, Program.WebServer.AttemptedPorts);
+                    Assert.Equal(HttpStatusCode.OK, TestServer.Get("nls_ui.json").StatusCode);
+                }
+            }
+            finally
+            {
+                busy.Stop();
+            }
+        }
+
+        [Fact]
         public void AppliedNlsLanguagesAreServed()
         {
             var referer = "client.html?id=" + TestServer.New();
