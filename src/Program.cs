@@ -70,6 +70,8 @@ namespace MideDex.UniConfig
                         FireSystem = new FireSystem1MC();
                         break;
                     default:
+                        // Stopped here, so that the finalizer finds no listener to stop after the console is closed.
+                        WebServer.Stop();
                         return;
                 }
 
