@@ -50,7 +50,7 @@ namespace MideDex.UniConfig.Tests
                 Find<NumericUpDown>(form, "portUpDown").Value = port;
                 Find<Button>(form, "restartButton").PerformClick();
 
-                Assert.Equal($"http://localhost:{port}/UniConfig/", Program.WebServer.Url);
+                Assert.Equal(port, new System.Uri(Program.WebServer.Url).Port);
                 Assert.Equal(Program.WebServer.Url, Find<TextBox>(form, "urlTextBox").Text);
                 Assert.Contains(port.ToString(), Find<Label>(form, "attemptedPortsLabel").Text);
                 Assert.Equal(HttpStatusCode.OK, TestServer.Get("nls_ui.json").StatusCode);

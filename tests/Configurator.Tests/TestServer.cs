@@ -24,7 +24,7 @@ namespace MideDex.UniConfig.Tests
 
         static TestServer()
         {
-            var dataFolder = Path.Combine(Path.GetTempPath(), "uniconfig-tests-" + Guid.NewGuid().ToString("N"));
+            var dataFolder = Path.Combine(Path.GetTempPath(), "configurator-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
             Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         }
