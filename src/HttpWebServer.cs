@@ -248,8 +248,8 @@ namespace MideDex.UniConfig
                 case "model.json":
                     {
                         // The id comes from the referring page's query string, not this request's
-                        // own. A request with no Referer makes UrlReferrer null and throws here.
-                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer.Query)["id"], out var id)) break;
+                        // own. A request with no Referer has no id.
+                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["id"], out var id)) break;
                         var doc = Program.History.GetDocument(id);
                         // On a bad id or an unreadable file, nothing is written and the empty
                         // response is closed with status 200.
@@ -282,7 +282,7 @@ namespace MideDex.UniConfig
                 case "nls.json":
                 case "references.json":
                     {
-                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer.Query)["id"], out var id)) break;
+                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["id"], out var id)) break;
                         // The schema is chosen by the version recorded in history, not by the
                         // file's contents. Version 0 then depends on FindSchemaContext.
                         var sContext = Program.FireSystem.FindSchemaContext(Program.History.GetSchemaVersion(id));
@@ -310,7 +310,7 @@ namespace MideDex.UniConfig
                     break;
                 case "log.json":
                     {
-                        var file = HttpUtility.ParseQueryString(ctx.Request.UrlReferrer.Query)["file"];
+                        var file = HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["file"];
                         if(file == "usb")
                         {
                             if (Program.FireSystem is FireSystem1MC fs1 && fs1.DownloadLOG(out var logs))

@@ -126,7 +126,7 @@ namespace MideDex.UniConfig
 
         public static string GetLanguageFromSchema(XmlSchema schema)
         {
-            var langAttr = schema.UnhandledAttributes.FirstOrDefault(attr => attr.Name == "xml:lang");
+            var langAttr = schema.UnhandledAttributes?.FirstOrDefault(attr => attr.Name == "xml:lang");
             return langAttr == null ? null : new CultureInfo(langAttr.Value).TwoLetterISOLanguageName;
         }
 
@@ -271,6 +271,8 @@ namespace MideDex.UniConfig
 
                 foreach (var entry in entries)
                 {
+                    // A schema element or value without an id has no key.
+                    if (entry.Item1 == null) { continue; }
                     Dictionary<string, string> listing;
                     if (!dict.TryGetValue(entry.Item1, out listing))
                     {

@@ -257,35 +257,45 @@ namespace MideDex.UniConfig
             // after the message.
             const string fmt = "%d %d %d:%d:%d %d-%d-%d %255c";
             // The buffer is pinned so the native swscanf can write into it through a raw address;
-            // it is reused for every line and freed once after the loop.
+            // it is reused for every line and freed once after the loop, also when the read fails.
             GCHandle gcMsg = GCHandle.Alloc(new char[255 + 1], GCHandleType.Pinned);
             int cd = 0;
             int pg, h, min, s, d, mo, y;
             pg = h = min = s = d = mo = y = 0;
-            using (TextReader tr = new StreamReader(stream))
+            try
             {
-                string l;
-                while ((l = tr.ReadLine()) != null)
+                using (TextReader tr = new StreamReader(stream))
                 {
-                    // swscanf returns the number of fields it filled; only a line giving all nine
-                    // (eight integers plus the message) becomes a log entry, so headers, blank
-                    // lines and partial lines are dropped without error.
-                    Array.Clear((char[])gcMsg.Target, 0, 255 + 1);
-                    if (msvcrt.swscanf1(l, fmt,
-                        ref cd, ref pg, ref h, ref min, ref s, ref d, ref mo, ref y,
-                        gcMsg.AddrOfPinnedObject()) == 9)
+                    string l;
+                    while ((l = tr.ReadLine()) != null)
                     {
-                        // The year field holds only the part after 2000, so a stored 21 becomes
-                        // 2021. An out-of-range day, month or time makes this constructor throw,
-                        // which ends the whole read and skips the Free call below.
-                        var dt = new DateTime(2000 + y, mo, d, h, min, s, DateTimeKind.Utc);
-                        logs.Add(new FireSystemLog(cd,
-                            dt.ToJSTime(),
-                            Marshal.PtrToStringUni(gcMsg.AddrOfPinnedObject())));
+                        // swscanf returns the number of fields it filled; only a line giving all nine
+                        // (eight integers plus the message) becomes a log entry, so headers, blank
+                        // lines and partial lines are dropped without error.
+                        Array.Clear((char[])gcMsg.Target, 0, 255 + 1);
+                        if (msvcrt.swscanf1(l, fmt,
+                            ref cd, ref pg, ref h, ref min, ref s, ref d, ref mo, ref y,
+                            gcMsg.AddrOfPinnedObject()) == 9)
+                        {
+                            // The year field holds only the part after 2000, so a stored 21 becomes
+                            // 2021. An out-of-range day, month or time makes this constructor throw,
+                            // which ends the whole read: the log then counts as unreadable (null).
+                            var dt = new DateTime(2000 + y, mo, d, h, min, s, DateTimeKind.Utc);
+                            logs.Add(new FireSystemLog(cd,
+                                dt.ToJSTime(),
+                                Marshal.PtrToStringUni(gcMsg.AddrOfPinnedObject())));
+                        }
                     }
                 }
             }
-            gcMsg.Free();
+            catch (ArgumentOutOfRangeException)
+            {
+                logs = null;
+            }
+            finally
+            {
+                gcMsg.Free();
+            }
             return logs;
         }
 
@@ -627,24 +637,26 @@ namespace MideDex.UniConfig
 
         /// <summary>
         /// With a path, only that single file is loaded and a read failure returns early, leaving
-        /// ValidationAllowed as it was. Without a path, every built-in schema is loaded.
+        /// the schemas and ValidationAllowed as they were. Without a path, every built-in schema is
+        /// loaded.
         /// </summary>
         public void LoadSchema(string path = null)
         {
             if (path != null)
             {
-                SchemaContexts = new SchemaContext[1];
+                var loaded = new SchemaContext[1];
                 try
                 {
-                    SchemaContexts[0] = new SchemaContext();
-                    SchemaContexts[0].LoadSchema(File.ReadAllText(path));
+                    loaded[0] = new SchemaContext();
+                    loaded[0].LoadSchema(File.ReadAllText(path));
                 }
                 catch (Exception x)
                 {
                     Console.WriteLine("Failed to load XSD file. Error = " + x.Message);
                     return;
                 }
-                SchemaContexts[0].Nls.SetInternal(Id);
+                loaded[0].Nls.SetInternal(Id);
+                SchemaContexts = loaded;
             }
             else
             {

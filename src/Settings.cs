@@ -102,13 +102,17 @@ namespace MideDex.UniConfig
             return JsonConvert.SerializeObject(this);
         }
 
+        /// <summary>
+        /// A value missing from the form keeps its setting; an unchecked box is missing too and
+        /// turns its setting off.
+        /// </summary>
         public void FromFormData(NameValueCollection q)
         {
             // autosave-interval
-            int.TryParse(q["autosave-interval"], out m_AutoSaveInterval);
+            if (int.TryParse(q["autosave-interval"], out var autoSaveInterval)) m_AutoSaveInterval = autoSaveInterval;
 
             // validation-provider
-            Enum.TryParse(q["validation-provider"], out m_ValidationProvider);
+            if (Enum.TryParse(q["validation-provider"], out ValidationProviders validationProvider)) m_ValidationProvider = validationProvider;
 
             // navpane-show
             m_ShowNavPane = (q["navpane-show"] == "on");
@@ -120,19 +124,19 @@ namespace MideDex.UniConfig
             m_IsolateNavPane = (q["isolate-nav-pane"] == "on");
 
             // preferred-language
-            PreferredLanguage = q["preferred-language"];
+            PreferredLanguage = q["preferred-language"] ?? PreferredLanguage;
 
             // fiel names and other settings
             switch (Program.FireSystem.Id)
             {
                 case FireSystemTypes.S7000M:
-                    m_sys7000M.DefaultXmlFileName = q["default-xml-file-name"];
-                    m_sys7000M.TimeZone = q["timezone"];
-                    m_sys7000M.LanguageFile = q["language-file-name"];
+                    m_sys7000M.DefaultXmlFileName = q["default-xml-file-name"] ?? m_sys7000M.DefaultXmlFileName;
+                    m_sys7000M.TimeZone = q["timezone"] ?? m_sys7000M.TimeZone;
+                    m_sys7000M.LanguageFile = q["language-file-name"] ?? m_sys7000M.LanguageFile;
                     break;
                 case FireSystemTypes.S70001MC:
-                    m_sys7000_1MC.DefaultXmlFileName = q["default-xml-file-name"];
-                    m_sys7000_1MC.DefaultBinFileName = q["default-bin-file-name"];
+                    m_sys7000_1MC.DefaultXmlFileName = q["default-xml-file-name"] ?? m_sys7000_1MC.DefaultXmlFileName;
+                    m_sys7000_1MC.DefaultBinFileName = q["default-bin-file-name"] ?? m_sys7000_1MC.DefaultBinFileName;
                     break;
                 default:
                     break;

@@ -32,9 +32,12 @@ namespace MideDex.UniConfig
                 XmlSchemaElement element = annotated as XmlSchemaElement;
                 if (element != null) {
                     // A later element with the same Id or Name overwrites the earlier entry, so
-                    // the two maps need not stay inverse to each other.
-                    IdToName[element.Id] = element.Name;
-                    NameToId[element.Name] = element.Id;
+                    // the two maps need not stay inverse to each other. An element without an id
+                    // or a name (a ref) is not mapped.
+                    if (element.Id != null && element.Name != null) {
+                        IdToName[element.Id] = element.Name;
+                        NameToId[element.Name] = element.Id;
+                    }
                     BuildMappingInfo(element.SchemaType);
                 }
                 else {

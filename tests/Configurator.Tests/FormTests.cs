@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -104,6 +105,46 @@ namespace MideDex.UniConfig.Tests
                 Assert.Equal("Panel", (string)served["en"]);
             }
             nls.SetInternal(FireSystemTypes.S7000M);
+        }
+
+        [Fact]
+        public void ALoadedSchemaIsServedUntilAnotherLoadsAndGivesItsNames()
+        {
+            var referer = "client.html?id=" + TestServer.New();
+            var schema = Properties.Resources.system7000M_en_11_xsd;
+            var file = Path.GetTempFileName();
+            try
+            {
+                using (var form = new FireSystemMForm())
+                {
+                    form.Show();
+                    var nlsView = Find<NlsView>(form, "nlsView");
+                    // A schema without a language is listed with none.
+                    File.WriteAllText(file, schema.Replace(" xml:lang=\"en\"", ""));
+                    Program.FireSystem.LoadSchema(file);
+                    nlsView.ContextMenuStrip.Items[1].PerformClick();
+                    Assert.Contains(nlsView.Controls.OfType<Label>(), l => l.Text == "Current Schema");
+
+                    // Its English is the element names; an element without an id has none.
+                    File.WriteAllText(file, schema.Replace(" id=\"panel-description\"", ""));
+                    Program.FireSystem.LoadSchema(file);
+                    nlsView.Sources = Program.FireSystem.SchemaContext.Nls.Sources;
+                    nlsView.ContextMenuStrip.Items[1].PerformClick();
+                    nlsView.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<RadioButton>())
+                        .Single(r => r.Text == "en" && (int)r.Tag == 1).Checked = true;
+                    Find<Button>(form, "applyNlsButton").PerformClick();
+                    Assert.Equal("system-panel", (string)TestServer.Get("nls.json", referer).Script("NLS")["system-panel"]["en"]);
+
+                    File.WriteAllText(file, "not a schema");
+                    Program.FireSystem.LoadSchema(file);
+                    Assert.Equal("system-panel", (string)TestServer.Get("nls.json", referer).Script("NLS")["system-panel"]["en"]);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+                Program.FireSystem.LoadSchema();
+            }
         }
     }
 }

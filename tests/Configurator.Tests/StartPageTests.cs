@@ -76,6 +76,10 @@ namespace MideDex.UniConfig.Tests
                 Assert.Equal("Panel", (string)TestServer.Get("nls.json", referer).Script("NLS")["system-panel"]["en"]);
                 Assert.NotNull(TestServer.Get("model.json", referer).Script("model")["system-config"]);
             }
+            foreach (var script in new[] { "schema.json", "references.json", "nls.json", "model.json" })
+            {
+                Assert.Equal("", TestServer.Get(script).Text());
+            }
             Assert.NotEmpty(TestServer.Get("nls_ui.json").Script("NLSUI"));
             Assert.Equal(Program.Settings.PreferredLanguage, (string)TestServer.Get("settings.json").Script("settings")["PreferredLanguage"]);
         }
@@ -95,9 +99,13 @@ namespace MideDex.UniConfig.Tests
             Assert.Equal(new DateTime(2021, 10, 22, 15, 40, 41, DateTimeKind.Utc).ToJSTime(), (long)entries[0]["time"]);
             Assert.Equal(new[] { 12, 7 }, logs["codes"].Select(c => (int)c));
 
-            var none = TestServer.Send("start.html", "OpenLog", "no log lines here\n");
-            Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
-            Assert.Equal("Failed to read the log file", none.Text());
+            foreach (var unreadable in new[] { "no log lines here\n", "7 2 08:05:00 00-00-00 Clock not set\n" })
+            {
+                var none = TestServer.Send("start.html", "OpenLog", unreadable);
+                Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
+                Assert.Equal("Failed to read the log file", none.Text());
+            }
+            Assert.Equal("Missing log id", TestServer.Get("log.json").Text());
         }
 
         [Fact]
@@ -116,6 +124,13 @@ namespace MideDex.UniConfig.Tests
                 Assert.False((bool)settings["m_SyncGraphNavPane"]);
                 Assert.Equal("bg", (string)settings["PreferredLanguage"]);
                 Assert.Equal("UTC", (string)settings["m_sys7000M"]["TimeZone"]);
+
+                // The values a form leaves out keep their settings.
+                TestServer.Get("settings.html?return-to=start.html");
+                settings = TestServer.Get("settings.json").Script("settings");
+                Assert.Equal(7, (int)settings["m_AutoSaveInterval"]);
+                Assert.Equal("bg", (string)settings["PreferredLanguage"]);
+                Assert.Equal("a.xml", (string)settings["m_sys7000M"]["DefaultXmlFileName"]);
 
                 var elsewhere = TestServer.Get("settings.html?autosave-interval=7&return-to=" + Uri.EscapeDataString("http://example.invalid/"));
                 Assert.Equal(HttpStatusCode.OK, elsewhere.StatusCode);

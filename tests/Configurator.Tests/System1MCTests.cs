@@ -53,6 +53,20 @@ namespace MideDex.UniConfig.Tests
             var (xmlName, xml) = TestServer.Send(Client(id), "SaveAs", Model, headers: ("Saveas-format", "xml")).Download();
             Assert.Equal(Program.Settings.m_sys7000_1MC.DefaultXmlFileName, xmlName);
             Assert.Contains("<name>Stairs</name>", Encoding.UTF8.GetString(xml));
+
+            var file = Path.GetTempFileName();
+            try
+            {
+                // An element without an id in the schema has no BIN form.
+                File.WriteAllText(file, Properties.Resources.system7000_1MC_en_10_xsd.Replace(" id=\"loop\"", ""));
+                Program.FireSystem.LoadSchema(file);
+                Assert.Equal("Failed to convert XML to Binary", TestServer.Send(Client(id), "SaveAs", Model, headers: ("Saveas-format", "bin")).Text());
+            }
+            finally
+            {
+                File.Delete(file);
+                Program.FireSystem.LoadSchema();
+            }
         }
 
         [Fact]
