@@ -39,12 +39,12 @@ namespace MideDex.UniConfig
 
             // A file on disk always wins over a built-in resource of the same name.
             if (exist) {
-                FileStream file = File.OpenRead(page);
-                m_Context.Response.ContentLength64 += file.Length;
-                // The buffer size is at least 1 because CopyTo throws on a size of zero, which an
-                // empty file would give.
-                file.CopyTo(m_Context.Response.OutputStream, Math.Max((int)file.Length, 1));
-                file.Close();
+                using (FileStream file = File.OpenRead(page)) {
+                    m_Context.Response.ContentLength64 += file.Length;
+                    // The buffer size is at least 1 because CopyTo throws on a size of zero, which
+                    // an empty file would give.
+                    file.CopyTo(m_Context.Response.OutputStream, Math.Max((int)file.Length, 1));
+                }
             }
             else if (res != null) {
                 if (res is byte[])
@@ -120,9 +120,9 @@ namespace MideDex.UniConfig
             // Read the actual data
             string body = reader.ReadToEnd();
             // The first line of the data is taken as the boundary, and the body is cut where that
-            // text next appears, so input without a second boundary makes Substring throw.
-            int lastIndex = body.IndexOf(boundary);
-            body = body.Substring(0, lastIndex).Trim();
+            // text next appears; without a second boundary the whole body is kept.
+            int lastIndex = boundary == null ? -1 : body.IndexOf(boundary);
+            body = (lastIndex < 0 ? body : body.Substring(0, lastIndex)).Trim();
 
             headers["data"] = body;
             return headers;

@@ -183,7 +183,7 @@ namespace MideDex.UniConfig
 
                     // Here XmlToBin gives a file path instead of bytes. The file is deleted after
                     // the upload, whether or not the upload succeeded.
-                    if (!fs.XmlToBin(sctx.Schema, xml, out fastbin)) {
+                    if (fs == null || !fs.XmlToBin(sctx.Schema, xml, out fastbin)) {
                         HttpWebServer.ResponseError(ctx, "Failed to convert XML to Binary");
                         break;
                     }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Text;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -35,7 +36,7 @@ namespace MideDex.UniConfig
         /// Seeded with SHA-1 hashes of every embedded resource. Later, AddCache adds generated
         /// responses.
         /// </summary>
-        static readonly Dictionary<string, string> uriCache = GetResourceCache();
+        static readonly ConcurrentDictionary<string, string> uriCache = new ConcurrentDictionary<string, string>(GetResourceCache());
 
         public HttpWebServer()
         {
@@ -157,13 +158,13 @@ namespace MideDex.UniConfig
         private bool IsRunning => Listener != null && Listener.IsListening;
 
         /// <summary>
-        /// Random keys can collide, and then Attachments.Add throws. The dictionary is also used
-        /// from several request threads without locking.
+        /// Random keys can collide, and then Attachments.Add throws. The dictionary is used from
+        /// several request threads, so it is locked for each use.
         /// </summary>
         private int SetAttachment(byte[] content)
         {
             int attachIndex = Program.GenRandomInt(0,Int32.MaxValue);
-            Attachments.Add(attachIndex, content);
+            lock (Attachments) Attachments.Add(attachIndex, content);
             return attachIndex;
         }
 
@@ -370,7 +371,10 @@ namespace MideDex.UniConfig
                             ResponseError(ctx, "Missing download id");
                             break;
                         }
-                        if (!Attachments.TryGetValue(id, out var attachment))
+                        byte[] attachment;
+                        bool found;
+                        lock (Attachments) found = Attachments.TryGetValue(id, out attachment);
+                        if (!found)
                         {
                             ResponseError(ctx, "Cannot match download id");
                             break;
@@ -378,7 +382,7 @@ namespace MideDex.UniConfig
                         ctx.Response.AddHeader("Content-Disposition", "attachment");
                         ResponseBuffer(ctx, attachment);
                         // Attachments are one-shot and are removed after the first download.
-                        Attachments.Remove(id);
+                        lock (Attachments) Attachments.Remove(id);
                     }
                     break;
                 default: //otherwise just serve a file
@@ -579,10 +583,8 @@ namespace MideDex.UniConfig
             using (SHA1 alg = SHA1.Create())
             {
                 var md5 = string.Concat(alg.ComputeHash(content).Select(b => b.ToString("x2")));
-                // Two threads can both miss the cache. The second Add then throws on the shared
-                // static dictionary.
-                uriCache.Add(key, md5);
-                return md5;
+                // Two threads can both miss the cache. The second then gets the first one's hash.
+                return uriCache.GetOrAdd(key, md5);
             }
         }
     }

@@ -155,8 +155,11 @@ namespace MideDex.UniConfig
                 var extension = Path.GetExtension(filePath).ToLower();
                 if (extension == ".xsd")
                 {
-                    var schemaLang = GetLanguageFromSchema(XmlSchema.Read(File.OpenRead(filePath), null));
-                    if (schemaLang != null) { return new[] { schemaLang }; }
+                    using (var stream = File.OpenRead(filePath))
+                    {
+                        var schemaLang = GetLanguageFromSchema(XmlSchema.Read(stream, null));
+                        if (schemaLang != null) { return new[] { schemaLang }; }
+                    }
                 }
                 else
                 {

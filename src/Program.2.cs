@@ -52,10 +52,8 @@ namespace MideDex.UniConfig
                                 var sc = Program.FireSystem.FindSchemaContext(tempXml);
                                 if (sc == null)
                                 {
-                                    // If the schema is not supported, this returns before the
-                                    // File.Delete at the end of this case, so the temporary binary
-                                    // file is left behind.
                                     HttpWebServer.ResponseError(ctx, "Unsupported schema version in file: \"" + tempBin + "\"");
+                                    File.Delete(tempBin);
                                     return;
                                 }
                                 Program.History.Add(nf, string.Format("usb{0}", nf), Program.FireSystem.Id, sc.SchemaVersion);
@@ -157,9 +155,8 @@ namespace MideDex.UniConfig
                         }
                         else if (oldOrTempPath != null && tempBin != null)
                         {
-                            // The cast is not checked; on a system type other than FireSystem1MC
-                            // this throws.
-                            bool binToXmlRet = (Program.FireSystem as FireSystem1MC).BinToXml(tempBin, oldOrTempPath, false);
+                            // On a system type other than FireSystem1MC the conversion fails.
+                            bool binToXmlRet = (Program.FireSystem as FireSystem1MC)?.BinToXml(tempBin, oldOrTempPath, false) ?? false;
                             File.Delete(tempBin);
                             if (!binToXmlRet)
                             {

@@ -130,7 +130,10 @@ namespace MideDex.UniConfig
         {
             if (ext != null)
             {
-                return Path.ChangeExtension(Path.GetTempFileName(), ext);
+                // The empty file that reserved the name is not the one returned, so it is removed.
+                var reserved = Path.GetTempFileName();
+                File.Delete(reserved);
+                return Path.ChangeExtension(reserved, ext);
             }
             else
             {
