@@ -250,7 +250,7 @@ namespace MideDex.UniConfig
                     {
                         // The id comes from the referring page's query string, not this request's
                         // own. A request with no Referer has no id.
-                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["id"], out var id)) break;
+                        if (!int.TryParse(RefererQuery(ctx)["id"], out var id)) break;
                         var doc = Program.History.GetDocument(id);
                         // On a bad id or an unreadable file, nothing is written and the empty
                         // response is closed with status 200.
@@ -283,7 +283,7 @@ namespace MideDex.UniConfig
                 case "nls.json":
                 case "references.json":
                     {
-                        if (!int.TryParse(HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["id"], out var id)) break;
+                        if (!int.TryParse(RefererQuery(ctx)["id"], out var id)) break;
                         // The schema is chosen by the version recorded in history, not by the
                         // file's contents. Version 0 then depends on FindSchemaContext.
                         var sContext = Program.FireSystem.FindSchemaContext(Program.History.GetSchemaVersion(id));
@@ -311,7 +311,7 @@ namespace MideDex.UniConfig
                     break;
                 case "log.json":
                     {
-                        var file = HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty)["file"];
+                        var file = RefererQuery(ctx)["file"];
                         if(file == "usb")
                         {
                             if (Program.FireSystem is FireSystem1MC fs1 && fs1.DownloadLOG(out var logs))
@@ -393,6 +393,14 @@ namespace MideDex.UniConfig
             // Closing the stream ends the response. Every branch above relies on this instead of
             // closing it itself.
             ctx.Response.OutputStream.Close();
+        }
+
+        /// <summary>
+        /// The referring page's query string; empty for a request without a Referer.
+        /// </summary>
+        private static System.Collections.Specialized.NameValueCollection RefererQuery(HttpListenerContext ctx)
+        {
+            return HttpUtility.ParseQueryString(ctx.Request.UrlReferrer?.Query ?? string.Empty);
         }
 
         private static string UriFile(Uri uri)
