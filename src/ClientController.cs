@@ -179,20 +179,20 @@ namespace MideDex.UniConfig
 
                 case Commands.SaveUSB:
                     FireSystem1MC fs = Program.FireSystem as FireSystem1MC;
-                    string fastbin = null;
+                    string binFile = null;
 
                     // Here XmlToBin gives a file path instead of bytes. The file is deleted after
                     // the upload, whether or not the upload succeeded.
-                    if (fs == null || !fs.XmlToBin(sctx.Schema, xml, out fastbin)) {
+                    if (fs == null || !fs.XmlToBin(sctx.Schema, xml, out binFile)) {
                         HttpWebServer.ResponseError(ctx, "Failed to convert XML to Binary");
                         break;
                     }
 
-                    if (!fs.UploadBIN(fastbin)) {
+                    if (!fs.UploadBIN(binFile)) {
                         HttpWebServer.ResponseError(ctx, "Failed write to the USB device");
                     }
 
-                    try { File.Delete(fastbin); } catch (Exception e) {
+                    try { File.Delete(binFile); } catch (Exception e) {
                         Console.WriteLine("Failed to delete temporary binary file for USB upload");
                         Console.WriteLine(e.Message);
                     }
@@ -354,7 +354,7 @@ namespace MideDex.UniConfig
                 int recNodes = 0;
 
                 XmlElement[] recElements = new XmlElement[xmlNodes.Length];
-                List<Tuple<XmlElement, int>> x = new List<Tuple<XmlElement, int>>();
+                List<Tuple<XmlElement, int>> displaced = new List<Tuple<XmlElement, int>>();
 
                 for (int i = 0; i < xmlNodes.Length; i++)
                 {
@@ -382,7 +382,7 @@ namespace MideDex.UniConfig
                         }
                         else
                         {
-                            x.Add(new Tuple<XmlElement, int>(xmlNodes[i], recNodesOfNode));
+                            displaced.Add(new Tuple<XmlElement, int>(xmlNodes[i], recNodesOfNode));
 
                             // This keeps all nodes after the first mismatch in the out-of-place
                             // list.
@@ -391,17 +391,17 @@ namespace MideDex.UniConfig
                     }
                 }
 
-                if (x.Any())
+                if (displaced.Any())
                 {
                     // Displaced nodes fill the empty slots in ascending data-n order.
-                    var o = x.OrderBy(k => k.Item2).GetEnumerator();
+                    var ordered = displaced.OrderBy(k => k.Item2).GetEnumerator();
 
                     for (int i = 0; i < recElements.Length; i++)
                         if (recElements[i] == null)
                         {
-                            o.MoveNext();
+                            ordered.MoveNext();
 
-                            recElements[i] = (o.Current as Tuple<XmlElement,int>).Item1;
+                            recElements[i] = ordered.Current.Item1;
                         }
 
                     // All children are removed, including text and comments, and only the element

@@ -55,10 +55,10 @@ namespace MideDex.UniConfig
             else
             {
                 var sList = new List<SchemaContext>(InternalSchemas.Count());
-                foreach (var isEn in InternalSchemas)
+                foreach (var schema in InternalSchemas)
                 {
                     var sc = new SchemaContext();
-                    sc.LoadSchema(isEn);
+                    sc.LoadSchema(schema);
                     sc.Nls.SetInternal(Id);
                     sList.Add(sc);
                 }
@@ -119,28 +119,28 @@ namespace MideDex.UniConfig
                     return;/* no error */
                 int i = 0;
                 string xpath;
-                IntPtr kip;
+                IntPtr ptr;
                 do
                 {
                     xpath = string.Empty;
                     // The native result is a zero-terminated array of string pointers read in
                     // pairs: an error message, then its location. A zero in the first slot of a
                     // pair ends the list.
-                    kip = Marshal.ReadIntPtr(vr.Data, IntPtr.Size * (i++));
-                    if (kip == IntPtr.Zero)
+                    ptr = Marshal.ReadIntPtr(vr.Data, IntPtr.Size * (i++));
+                    if (ptr == IntPtr.Zero)
                         break;
-                    string koder = Marshal.PtrToStringAnsi(kip);
-                    const string kstr = "errmsg ";
-                    int kindex = koder.IndexOf(kstr);
+                    string entry = Marshal.PtrToStringAnsi(ptr);
+                    const string errmsgPrefix = "errmsg ";
+                    int errmsgIndex = entry.IndexOf(errmsgPrefix);
                     // Text after "errmsg " is kept as the error; without that marker the whole
                     // string is used.
-                    string ecode = kindex != -1 ? koder.Substring(kindex + kstr.Length) : koder;
+                    string error = errmsgIndex != -1 ? entry.Substring(errmsgIndex + errmsgPrefix.Length) : entry;
                     // A zero in the second slot of a pair still records the error, with an empty
                     // XPath, and then ends the loop through the while condition.
-                    kip = Marshal.ReadIntPtr(vr.Data, IntPtr.Size * (i++));
-                    if (kip != IntPtr.Zero)
+                    ptr = Marshal.ReadIntPtr(vr.Data, IntPtr.Size * (i++));
+                    if (ptr != IntPtr.Zero)
                     {
-                        string path = Marshal.PtrToStringAnsi(kip);
+                        string path = Marshal.PtrToStringAnsi(ptr);
                         const string xpstr = "XPATH: ";
                         int xpindex = path.IndexOf(xpstr);
                         if (xpindex != -1)
@@ -151,9 +151,9 @@ namespace MideDex.UniConfig
                     // The logger always gets two entries per error, the XPath first and the
                     // message second, so readers of the list must take items in pairs.
                     errorLogger.Add(xpath);
-                    errorLogger.Add(ecode);
+                    errorLogger.Add(error);
                 }
-                while (kip != IntPtr.Zero);
+                while (ptr != IntPtr.Zero);
             }
         }
         public abstract IEnumerable<FireSystemLog> OpenLOG(Stream stream);

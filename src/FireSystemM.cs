@@ -97,7 +97,7 @@ namespace MideDex.UniConfig
                         // (eight integers plus the message) becomes a log entry, so headers, blank
                         // lines and partial lines are dropped without error.
                         Array.Clear((char[])gcMsg.Target, 0, 255 + 1);
-                        if (msvcrt.swscanf1(l, fmt,
+                        if (msvcrt.swscanf(l, fmt,
                             ref cd, ref pg, ref h, ref min, ref s, ref d, ref mo, ref y,
                             gcMsg.AddrOfPinnedObject()) == 9)
                         {
@@ -165,7 +165,7 @@ namespace MideDex.UniConfig
             SchemaContext schemaContext,
             XmlDocument xml, out byte[] content, out string[] errors)
         {
-            string pxsd = Program.Settings.m_sys7000M.LanguageFile;
+            string languageFile = Program.Settings.m_sys7000M.LanguageFile;
             string tzone = Program.Settings.m_sys7000M.TimeZone;
             // Repeats with new random names until a directory is created, so a name collision just
             // tries again. An error that never clears would make this loop forever.
@@ -222,7 +222,7 @@ namespace MideDex.UniConfig
             Console.WriteLine("\t* XSD path: " + sxsd);
             Console.WriteLine("\t* XML path: " + tpath);
             Console.WriteLine("\t* Template: " + stmpl);
-            Console.WriteLine("\t* Language: " + pxsd);
+            Console.WriteLine("\t* Language: " + languageFile);
             Console.WriteLine("\t* TimeZone: " + tzone);
             Console.WriteLine("\t* Out path: " + outDir);
 
@@ -253,10 +253,10 @@ namespace MideDex.UniConfig
                         case sysconf_10.schemaVersion:
                             // For addressing, an empty configuration path is passed, so the script
                             // is built from the schema and template only.
-                            gsRet = sysconf_10.GenerateScript(sxsd, (genType == GenerationTypes.StartAddressing ? string.Empty : tpath), stmpl, pxsd, tzone, opath, panel);
+                            gsRet = sysconf_10.GenerateScript(sxsd, (genType == GenerationTypes.StartAddressing ? string.Empty : tpath), stmpl, languageFile, tzone, opath, panel);
                             break;
                         case sysconf_11.schemaVersion:
-                            gsRet = sysconf_11.GenerateScript(sxsd, (genType == GenerationTypes.StartAddressing ? string.Empty : tpath), stmpl, pxsd, tzone, opath, panel);
+                            gsRet = sysconf_11.GenerateScript(sxsd, (genType == GenerationTypes.StartAddressing ? string.Empty : tpath), stmpl, languageFile, tzone, opath, panel);
                             break;
                         default:
                             throw new ArgumentException("Unsupported schema verison");
@@ -423,7 +423,7 @@ namespace MideDex.UniConfig
         private static class msvcrt
         {
             [DllImport("msvcrt.dll", EntryPoint = "swscanf", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-            internal static extern int swscanf1(string ws, string format, ref int code, ref int code2, ref int h, ref int mi, ref int s, ref int d, ref int mo, ref int y, IntPtr msg);
+            internal static extern int swscanf(string ws, string format, ref int code, ref int code2, ref int h, ref int mi, ref int s, ref int d, ref int mo, ref int y, IntPtr msg);
         }
     }
 }

@@ -122,7 +122,7 @@ namespace MideDex.UniConfig
             // A background thread, so that the program ends when Main returns without Stop.
             var thread = new Thread(RunProc)
             {
-                Name = "ws_mrpoc",
+                Name = "ws_runproc",
                 IsBackground = true,
             };
             thread.Start();
@@ -590,9 +590,9 @@ namespace MideDex.UniConfig
 
             using (SHA1 alg = SHA1.Create())
             {
-                var md5 = string.Concat(alg.ComputeHash(content).Select(b => b.ToString("x2")));
+                var hash = string.Concat(alg.ComputeHash(content).Select(b => b.ToString("x2")));
                 // Two threads can both miss the cache. The second then gets the first one's hash.
-                return uriCache.GetOrAdd(key, md5);
+                return uriCache.GetOrAdd(key, hash);
             }
         }
     }

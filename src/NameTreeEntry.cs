@@ -30,20 +30,20 @@ namespace MideDex.UniConfig
 
             // Named complex types and groups share one dictionary, so a complex type and a group
             // with the same name make Add throw.
-            var complextTypes = new Dictionary<string, XmlSchemaAnnotated>();
+            var complexTypes = new Dictionary<string, XmlSchemaAnnotated>();
             foreach (var i in schema.Items.OfType<XmlSchemaComplexType>())
             {
-                complextTypes.Add(i.Name, i);
+                complexTypes.Add(i.Name, i);
             }
             foreach (var i in schema.Items.OfType<XmlSchemaGroup>())
             {
-                complextTypes.Add(i.Name, i);
+                complexTypes.Add(i.Name, i);
             }
 
             var firstNode = new NameTreeEntry();
             foreach (var i in schema.Items)
             {
-                GetObjectCollectionSequenceOrder(firstNode, i, complextTypes);
+                GetObjectCollectionSequenceOrder(firstNode, i, complexTypes);
             }
             return firstNode;
         }
@@ -63,8 +63,8 @@ namespace MideDex.UniConfig
         {
             if (obj is XmlSchemaElement elem)
             {
-                var pn = new NameTreeEntry();
-                parent.Push(elem.Name, pn);
+                var entry = new NameTreeEntry();
+                parent.Push(elem.Name, entry);
                 XmlSchemaAnnotated schemaType = elem.SchemaType;
                 // Types are looked up by local name only, and a built-in type such as xs:string
                 // simply ends the branch.
@@ -76,7 +76,7 @@ namespace MideDex.UniConfig
                 {
                     foreach (XmlSchemaObject childObj in child.Items)
                     {
-                        GetObjectCollectionSequenceOrder(pn, childObj, complexTypes);
+                        GetObjectCollectionSequenceOrder(entry, childObj, complexTypes);
                     }
                 }
             }
@@ -96,11 +96,11 @@ namespace MideDex.UniConfig
                     GetObjectCollectionSequenceOrder(parent, childObj, complexTypes);
                 }
             }
-            else if(obj is XmlSchemaGroupRef agrp && complexTypes.TryGetValue(agrp.RefName.Name, out var group))
+            else if(obj is XmlSchemaGroupRef groupRef && complexTypes.TryGetValue(groupRef.RefName.Name, out var group))
             {
-                if (group is XmlSchemaGroup sgrp)
+                if (group is XmlSchemaGroup schemaGroup)
                 {
-                    GetObjectCollectionSequenceOrder(parent, sgrp.Particle, complexTypes);
+                    GetObjectCollectionSequenceOrder(parent, schemaGroup.Particle, complexTypes);
                 }
 
             }

@@ -302,10 +302,10 @@ namespace MideDex.UniConfig
         static IEnumerable<Tuple<string, string>> EnumSchema(XmlSchemaObject obj)
         {
             // Go through children
-            var group = obj as XmlSchema;
-            if(group != null)
+            var schema = obj as XmlSchema;
+            if(schema != null)
             {
-                foreach (var item in group.Items)
+                foreach (var item in schema.Items)
                 {
                     foreach (var it in EnumSchema(item)) { yield return it; }
                 }
@@ -313,33 +313,33 @@ namespace MideDex.UniConfig
             }
 
             // Element groups
-            var grx = obj as XmlSchemaGroup;
-            if (grx != null)
+            var group = obj as XmlSchemaGroup;
+            if (group != null)
             {
-                foreach(var it in EnumSchema(grx.Particle)) { yield return it; }
+                foreach(var it in EnumSchema(group.Particle)) { yield return it; }
                 yield break;
             }
 
             // Complex types
-            var cex = obj as XmlSchemaComplexType;
-            if (cex != null)
+            var complexType = obj as XmlSchemaComplexType;
+            if (complexType != null)
             {
-                foreach (var it in EnumSchema(cex.Particle)) { yield return it; }
+                foreach (var it in EnumSchema(complexType.Particle)) { yield return it; }
                 yield break;
             }
 
             // Text values
-            var str = obj as XmlSchemaSimpleType;
-            if (str != null) {
-                var rest = str.Content as XmlSchemaSimpleTypeRestriction;
-                if(rest != null)
+            var simpleType = obj as XmlSchemaSimpleType;
+            if (simpleType != null) {
+                var restriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
+                if(restriction != null)
                 {
-                    if(rest.BaseTypeName.Name == "token" ||
-                        rest.BaseTypeName.Name == "string")
+                    if(restriction.BaseTypeName.Name == "token" ||
+                        restriction.BaseTypeName.Name == "string")
                         {
-                            foreach (var facet in rest.Facets) {
-                                var enu = facet as XmlSchemaEnumerationFacet;
-                                if(enu != null) { yield return new Tuple<string,string>(enu.Id, enu.Value); }
+                            foreach (var facet in restriction.Facets) {
+                                var enumeration = facet as XmlSchemaEnumerationFacet;
+                                if(enumeration != null) { yield return new Tuple<string,string>(enumeration.Id, enumeration.Value); }
                             }
                             yield break;
                         }
@@ -355,24 +355,24 @@ namespace MideDex.UniConfig
                 yield break;
             }
 
-            var sx = obj as XmlSchemaSequence;
-            if (sx != null)
+            var sequence = obj as XmlSchemaSequence;
+            if (sequence != null)
             {
-                foreach (var it in sx.Items) { foreach (var item in EnumSchema(it)) {  yield return item; } }
+                foreach (var it in sequence.Items) { foreach (var item in EnumSchema(it)) {  yield return item; } }
                 yield break;
             }
 
-            var chx = obj as XmlSchemaChoice;
-            if (chx != null)
+            var choice = obj as XmlSchemaChoice;
+            if (choice != null)
             {
-                foreach (var it in chx.Items) { foreach (var item in EnumSchema(it)) { yield return item; } }
+                foreach (var it in choice.Items) { foreach (var item in EnumSchema(it)) { yield return item; } }
             }
         }
 
         static IEnumerable<Tuple<string, string>> EnumJson(TextReader reader, string language)
         {
-            var json = new JsonSerializer();
-            var deserialized = json.Deserialize(reader, typeof(SortedDictionary<string, Dictionary<string, string>>)) as SortedDictionary<string, Dictionary<string, string>>;
+            var serializer = new JsonSerializer();
+            var deserialized = serializer.Deserialize(reader, typeof(SortedDictionary<string, Dictionary<string, string>>)) as SortedDictionary<string, Dictionary<string, string>>;
             foreach (var d in deserialized)
             {
                 string text;

@@ -27,10 +27,10 @@ namespace MideDex.UniConfig
             var element = Schema.Items.OfType<XmlSchemaElement>().SingleOrDefault();
             if(element != null)
             {
-                var version = Schema.Items.OfType<XmlSchemaComplexType>().SingleOrDefault(x => x.Name == element.SchemaTypeName.Name);
-                if(version != null)
+                var rootType = Schema.Items.OfType<XmlSchemaComplexType>().SingleOrDefault(x => x.Name == element.SchemaTypeName.Name);
+                if(rootType != null)
                 {
-                    fixedVerAttr = version.Attributes.OfType<XmlSchemaAttribute>().SingleOrDefault(a => a.Id == "SchemaVersion");
+                    fixedVerAttr = rootType.Attributes.OfType<XmlSchemaAttribute>().SingleOrDefault(a => a.Id == "SchemaVersion");
                 }
             }
             if(fixedVerAttr == null)
@@ -56,15 +56,15 @@ namespace MideDex.UniConfig
                 using (var strXsltRdr = new StringReader(xslt))
                 using (var xsltRdr = XmlReader.Create(strXsltRdr))
                 {
-                    var xslt_compiled = new XslCompiledTransform();
-                    xslt_compiled.Load(xsltRdr);
+                    var compiledXslt = new XslCompiledTransform();
+                    compiledXslt.Load(xsltRdr);
 
                     using (var strXmlRdr = new StringReader(xsd))
                     using (var xmlRdr = XmlReader.Create(strXmlRdr))
                     {
                         using (var sw = new StringWriter())
                         {
-                            xslt_compiled.Transform(xmlRdr, null, sw);
+                            compiledXslt.Transform(xmlRdr, null, sw);
                             sw.Close();
                             return sw.ToString();
                         }

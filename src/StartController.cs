@@ -94,7 +94,7 @@ namespace MideDex.UniConfig
                     {
                         string filename;
                         XmlDocument xml = null;
-                        string oldOrTempPath = null;
+                        string historyFile = null;
                         string tempBin = null;
                         int newid = 0;
                         filename = Uri.UnescapeDataString(ctx.Request.Headers["Filename"]);
@@ -120,7 +120,7 @@ namespace MideDex.UniConfig
                                 {
                                     // For binary uploads the id is reserved first so the
                                     // conversion can write its XML straight to that history file.
-                                    newid = Program.History.NewId(out oldOrTempPath);
+                                    newid = Program.History.NewId(out historyFile);
                                     tempBin = Program.TempFile("bin");
                                     using (var fs = File.Create(tempBin))
                                     {
@@ -146,17 +146,17 @@ namespace MideDex.UniConfig
                             Program.History.Add(newid, filename, Program.FireSystem.Id, sc.SchemaVersion);
                             Program.History.Update(newid, xml);
                         }
-                        else if (oldOrTempPath != null && tempBin != null)
+                        else if (historyFile != null && tempBin != null)
                         {
                             // On a system type other than FireSystem1MC the conversion fails.
-                            bool binToXmlRet = (Program.FireSystem as FireSystem1MC)?.BinToXml(tempBin, oldOrTempPath, false) ?? false;
+                            bool binToXmlRet = (Program.FireSystem as FireSystem1MC)?.BinToXml(tempBin, historyFile, false) ?? false;
                             File.Delete(tempBin);
                             if (!binToXmlRet)
                             {
                                 HttpWebServer.ResponseError(ctx, "Failed to convert the binary file to XML");
                                 return;
                             }
-                            var sc = Program.FireSystem.FindSchemaContext(oldOrTempPath);
+                            var sc = Program.FireSystem.FindSchemaContext(historyFile);
                             if (sc == null)
                             {
                                 HttpWebServer.ResponseError(ctx, "Unsupported schema version in file: \"" + filename + "\"");

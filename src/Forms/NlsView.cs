@@ -18,7 +18,7 @@ namespace MideDex.UniConfig.Forms
         private IContainer components;
         private ContextMenuStrip contextMenuStrip1;
         private SaveFileDialog saveFileDialog1;
-        private ToolStripMenuItem toolStripMenuItem4;
+        private ToolStripMenuItem saveAsMenuItem;
         private ToolStripSeparator toolStripSeparator1;
 
         private List<Source> sources = new List<Source>();
@@ -227,19 +227,19 @@ namespace MideDex.UniConfig.Forms
             }
         }
 
-        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        private void internalMenuItem_Click(object sender, EventArgs e)
         {
             sources.Add(Source.GetInternal(Program.FireSystem.Id, false));
             UpdateNlsList();
         }
 
-        private void toolStripMenuItem2_Click(object sender, EventArgs e)
+        private void schemaMenuItem_Click(object sender, EventArgs e)
         {
             sources.Add(Source.GetSchema(Program.FireSystem.SchemaContext.Schema, false));
             UpdateNlsList();
         }
 
-        private void toolStripMenuItem3_Click(object sender, EventArgs e)
+        private void fileMenuItem_Click(object sender, EventArgs e)
         {
             var dlg = Program.OpenFile("Choose localization source", "nls", @"NLS Files (*.nls)|*.nls|JSON Files (*.json)|*.json|XML Schema Files (*.xsd)|*.xsd|All Files (*.*)|*.*", null);
 
@@ -253,7 +253,7 @@ namespace MideDex.UniConfig.Forms
             UpdateNlsList();
         }
 
-        private void toolStripMenuItem4_Click(object sender, EventArgs e)
+        private void saveAsMenuItem_Click(object sender, EventArgs e)
         {
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
@@ -309,57 +309,57 @@ namespace MideDex.UniConfig.Forms
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.toolStripMenuItem4 = new System.Windows.Forms.ToolStripMenuItem();
+            this.saveAsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
-            System.Windows.Forms.ToolStripMenuItem toolStripMenuItem1;
-            System.Windows.Forms.ToolStripMenuItem toolStripMenuItem2;
-            System.Windows.Forms.ToolStripMenuItem toolStripMenuItem3;
+            System.Windows.Forms.ToolStripMenuItem internalMenuItem;
+            System.Windows.Forms.ToolStripMenuItem schemaMenuItem;
+            System.Windows.Forms.ToolStripMenuItem fileMenuItem;
 
             this.contextMenuStrip1.SuspendLayout();
             this.SuspendLayout();
 
-            toolStripMenuItem1 = new ToolStripMenuItem();
-            toolStripMenuItem2 = new ToolStripMenuItem();
-            toolStripMenuItem3 = new ToolStripMenuItem();
+            internalMenuItem = new ToolStripMenuItem();
+            schemaMenuItem = new ToolStripMenuItem();
+            fileMenuItem = new ToolStripMenuItem();
 
             // 
-            // toolStripMenuItem1
+            // internalMenuItem
             // 
             
-            toolStripMenuItem1.Name = "toolStripMenuItem1";
-            toolStripMenuItem1.Size = new System.Drawing.Size(159, 22);
-            toolStripMenuItem1.Text = "Internal";
+            internalMenuItem.Name = "internalMenuItem";
+            internalMenuItem.Size = new System.Drawing.Size(159, 22);
+            internalMenuItem.Text = "Internal";
 
-            toolStripMenuItem1.Click += new EventHandler(this.toolStripMenuItem1_Click);
-
-            // 
-            // toolStripMenuItem2
-            // 
-            toolStripMenuItem2.Name = "toolStripMenuItem2";
-            toolStripMenuItem2.Size = new System.Drawing.Size(159, 22);
-            toolStripMenuItem2.Text = "Current Schema";
-
-            toolStripMenuItem2.Click += new EventHandler(this.toolStripMenuItem2_Click);
+            internalMenuItem.Click += new EventHandler(this.internalMenuItem_Click);
 
             // 
-            // toolStripMenuItem3
+            // schemaMenuItem
             // 
-            toolStripMenuItem3.Name = "toolStripMenuItem3";
-            toolStripMenuItem3.Size = new System.Drawing.Size(159, 22);
-            toolStripMenuItem3.Text = "File...";
+            schemaMenuItem.Name = "schemaMenuItem";
+            schemaMenuItem.Size = new System.Drawing.Size(159, 22);
+            schemaMenuItem.Text = "Current Schema";
 
-            toolStripMenuItem3.Click += new EventHandler(this.toolStripMenuItem3_Click);
+            schemaMenuItem.Click += new EventHandler(this.schemaMenuItem_Click);
 
             // 
-            // toolStripMenuItem4
+            // fileMenuItem
             // 
-            this.toolStripMenuItem4.Name = "toolStripMenuItem4";
-            this.toolStripMenuItem4.Size = new System.Drawing.Size(159, 22);
-            this.toolStripMenuItem4.Text = "Save As...";
+            fileMenuItem.Name = "fileMenuItem";
+            fileMenuItem.Size = new System.Drawing.Size(159, 22);
+            fileMenuItem.Text = "File...";
 
-            this.toolStripMenuItem4.Click += new EventHandler(this.toolStripMenuItem4_Click);
+            fileMenuItem.Click += new EventHandler(this.fileMenuItem_Click);
+
+            // 
+            // saveAsMenuItem
+            // 
+            this.saveAsMenuItem.Name = "saveAsMenuItem";
+            this.saveAsMenuItem.Size = new System.Drawing.Size(159, 22);
+            this.saveAsMenuItem.Text = "Save As...";
+
+            this.saveAsMenuItem.Click += new EventHandler(this.saveAsMenuItem_Click);
 
             // 
             // toolStripSeparator1
@@ -371,11 +371,11 @@ namespace MideDex.UniConfig.Forms
             // contextMenuStrip1
             // 
             this.contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            toolStripMenuItem1,
-            toolStripMenuItem2,
-            toolStripMenuItem3,
+            internalMenuItem,
+            schemaMenuItem,
+            fileMenuItem,
             this.toolStripSeparator1,
-            this.toolStripMenuItem4});
+            this.saveAsMenuItem});
             this.contextMenuStrip1.Name = "contextMenuStrip1";
             this.contextMenuStrip1.Opening += contextMenuStrip1_Opening;
             this.contextMenuStrip1.Size = new System.Drawing.Size(160, 98);
