@@ -47,12 +47,12 @@ namespace MideDex.UniConfig
                 }
             }
             else if (res != null) {
-                if (res is byte[])
-                    WriteBuffer(res as byte[]);
-                else if (res is string)
-                    WriteString(res as string);
-                else if (res is Bitmap)
-                    WriteBuffer(new ImageConverter().ConvertTo(res as Bitmap, typeof(byte[])) as byte[]);
+                if (res is byte[] bytes)
+                    WriteBuffer(bytes);
+                else if (res is string s)
+                    WriteString(s);
+                else if (res is Bitmap bitmap)
+                    WriteBuffer(new ImageConverter().ConvertTo(bitmap, typeof(byte[])) as byte[]);
                 else
                     m_Context.Response.StatusCode = 404;
             }
@@ -73,7 +73,7 @@ namespace MideDex.UniConfig
                 m_Context.Response.OutputStream.Write(buffer, 0, buffer.Length);
             }
             catch (Exception) {
-                // مشکلی در زمان نوشتن ایجاد شد
+                // A failed write is ignored.
             }
         }
 

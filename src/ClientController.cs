@@ -142,7 +142,7 @@ namespace MideDex.UniConfig
 
                             // Only "xml" and "bin" are handled. Any other value sends no response
                             // from this branch.
-                            string format = ctx.Request.Headers["Saveas-format"] as string;
+                            string format = ctx.Request.Headers["Saveas-format"];
 
                             // make an xml copy of configuration ...
                             if (format == "xml")

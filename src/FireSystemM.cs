@@ -229,9 +229,9 @@ namespace MideDex.UniConfig
             var errs = new List<string>();
             // Each panel gets its own Panel_N folder. A panel whose number is missing or not
             // numeric is logged and skipped.
-            foreach (var node in xml.SelectNodes("/system-config/system-panel"))
+            foreach (XmlNode node in xml.SelectNodes("/system-config/system-panel"))
             {
-                var xPanel = ((XmlNode)node).SelectSingleNode("panel-number");
+                var xPanel = node.SelectSingleNode("panel-number");
                 if (xPanel == null || !int.TryParse(xPanel.InnerText, out int panel))
                 {
                     Console.WriteLine("Cannot parse panel number");
@@ -390,7 +390,7 @@ namespace MideDex.UniConfig
             /// <summary>
             /// Version numbers for the native libraries start at 256, so 1.0 is 256 and 1.1 is 257.
             /// </summary>
-            internal const int schemaVersion = 256 + 0;
+            internal const int schemaVersion = SchemaContext.V10;
             internal static NativeReleaser ValidateXML(string xml) => new NativeReleaser(_ValidateXML(xml), _ReleaseMEM);
             internal static NativeReleaser GenerateScript(string xsd, string xml, string templ, string lang, string tzone, string script, int panel) => new NativeReleaser(_GenerateScript(xsd, xml, templ, lang, tzone, script, panel), _ReleaseMEM);
         }
@@ -410,7 +410,7 @@ namespace MideDex.UniConfig
             [DllImport("sysconf_11.dll", EntryPoint = "schemaVersion")]
             internal static extern int SchemaVersion();
 
-            internal const int schemaVersion = 256 + 1;
+            internal const int schemaVersion = SchemaContext.V11;
             internal static NativeReleaser ValidateXML(string xml) => new NativeReleaser(_ValidateXML(xml), _ReleaseMEM);
             internal static NativeReleaser GenerateScript(string xsd, string xml, string templ, string lang, string tzone, string script, int panel) => new NativeReleaser(_GenerateScript(xsd, xml, templ, lang, tzone, script, panel), _ReleaseMEM);
         }

@@ -180,7 +180,7 @@ namespace MideDex.UniConfig
                 return false;
             }
 
-            // 1. update history entry
+            // update history entry
             entry.date = DateTime.UtcNow;
             // If the document matches no schema, the previous schemaVersion is kept.
             var sc = Program.FireSystem.FindSchemaContext(sourceDoc, false);

@@ -15,7 +15,7 @@ namespace MideDex.UniConfig
             // Only SaveAs is handled here. Every other command serves a resource.
             if (command == Commands.SaveAs)
             {
-                string lang = ctx.Request.Headers["Language"] as string;
+                string lang = ctx.Request.Headers["Language"];
 
                 FireSystem1MC fs = Program.FireSystem as FireSystem1MC;
                 byte[] log;

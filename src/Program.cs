@@ -44,7 +44,7 @@ namespace MideDex.UniConfig
             var isDevMode = commandLineArgs.Contains("-d");
             Settings.DeveloperMode = isDevMode;
 
-            //sshow console for debugging
+            // show console for debugging
             var consoleAllocated = 0;
             if (createConsole && !AttachConsole(-1))
             {
@@ -106,7 +106,7 @@ namespace MideDex.UniConfig
             }
             catch (Exception err)
             {
-                System.Console.WriteLine(err.Message);
+                Console.WriteLine(err.Message);
             }
 
             // save all settings prompts on exit

@@ -126,7 +126,7 @@ namespace MideDex.UniConfig
             // preferred-language
             PreferredLanguage = q["preferred-language"] ?? PreferredLanguage;
 
-            // fiel names and other settings
+            // file names and other settings
             switch (Program.FireSystem.Id)
             {
                 case FireSystemTypes.S7000M:

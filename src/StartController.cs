@@ -100,7 +100,7 @@ namespace MideDex.UniConfig
                         filename = Uri.UnescapeDataString(ctx.Request.Headers["Filename"]);
                         switch (ctx.Request.ContentType)
                         {
-                            case "text/xml": // [CASE 1] - XML
+                            case "text/xml": // XML
                                 {
                                     try
                                     {
@@ -116,7 +116,7 @@ namespace MideDex.UniConfig
                                     }
                                 }
                                 break;
-                            case "application/octet-stream": // [CASE 2] - BIN
+                            case "application/octet-stream": // BIN
                                 {
                                     // For binary uploads the id is reserved first so the
                                     // conversion can write its XML straight to that history file.

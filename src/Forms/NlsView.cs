@@ -88,7 +88,7 @@ namespace MideDex.UniConfig.Forms
             for(i=0; i<languages.Length; i++)
                 radios[i] = new List<RadioButton>();
 
-            // source amd language picking controls
+            // source and language picking controls
 
             smallerFont = new Font(Font.FontFamily, Font.Size - 2);
 
@@ -290,7 +290,7 @@ namespace MideDex.UniConfig.Forms
                 }
             }
 
-            // enable/disbale individual context menu items
+            // enable/disable individual context menu items
 
             contextMenuStrip1.Items[0].Enabled = !hasInternal;
             contextMenuStrip1.Items[1].Enabled = !hasSchema;
